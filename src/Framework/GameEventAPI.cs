@@ -32,6 +32,11 @@ public static class GameEventAPI
 internal static class GameStateManagerChangePatch
 {
     /// <summary>
+    /// Captures the state being left, which the postfix raises as the previous state.
+    /// </summary>
+    private static void Prefix(out eGameStateName __state) => __state = GameStateManager.CurrentStateName;
+
+    /// <summary>
     /// A postfix, so handlers run after DoChangeState has returned.
     /// </summary>
     private static void Postfix(eGameStateName nextState, eGameStateName __state)

@@ -1,7 +1,6 @@
 using BepInEx;
 using Solrelix.ItemMarker.Framework;
 using Solrelix.ItemMarker.Handlers.Markers;
-using Solrelix.ItemMarker.Utils;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
 using System;
 using System.Collections.Generic;

@@ -124,10 +124,10 @@ internal static partial class SessionMarkScanner
 
     internal static void WarmupStep()
     {
-        // Warmup stops once this level has been swept. It advances with feed false, while the scan
+        // Warmup stops once this level has been swept. It advances with finish false, while the scan
         // path passes true.
         if (!SceneReady)
-            SceneIndex.Advance(CreateSweep, feed: false);
+            SceneIndex.Advance(CreateSweep, finish: false);
     }
 
     private static void EnsureSessionMarkHosts()
@@ -140,7 +140,7 @@ internal static partial class SessionMarkScanner
             SceneIndex.NoteSkippedSweep();
             return;
         }
-        SceneIndex.Advance(CreateSweep, feed: true);
+        SceneIndex.Advance(CreateSweep, finish: true);
     }
 
     /// <summary>

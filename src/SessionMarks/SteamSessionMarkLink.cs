@@ -1,6 +1,5 @@
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
 using Solrelix.ItemMarker.Framework;
-using Solrelix.ItemMarker.Utils;
 using SNetwork;
 using Steamworks;
 using System;
