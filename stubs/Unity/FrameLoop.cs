@@ -17,7 +17,9 @@ namespace UnityEngine
             Time.deltaTime = deltaSeconds;
             Time.realtimeSinceStartup += deltaSeconds;
             foreach (var behaviour in Object.s_live.OfType<MonoBehaviour>().ToArray())
-                if (behaviour != null) Object.SendMessage(behaviour, "Update");
+                // As in Unity, an exception in one Update is logged and the frame goes on.
+                try { if (behaviour != null) Object.SendMessage(behaviour, "Update"); }
+                catch (Exception exception) { Console.Error.WriteLine(exception); }
             foreach (var coroutine in s_coroutines.ToArray())
                 if (s_coroutines.Contains(coroutine) && (coroutine.Owner == null || !coroutine.Routine.MoveNext()))
                     s_coroutines.Remove(coroutine);
