@@ -116,10 +116,12 @@ public class SessionMarkTests
         Assert.False(Marked(ammo));
         Assert.False(Marked(key));
 
-        // The reset began a new session, which drops the captures too.
+        // The reset began a new session, which drops the captures too; NB -R keeps them.
         Type(terminal, "NB AMMO");
         SNet_Capture.OnBufferCommand(new pBufferCommand { type = eBufferType.Checkpoint, operation = eBufferOperationType.Store });
         Type(terminal, "NB KEY");
+        Type(terminal, "NB -R");
+        Assert.False(Marked(ammo));
         SNet_Capture.OnBufferCommand(new pBufferCommand { type = eBufferType.Checkpoint, operation = eBufferOperationType.Recall });
         SNet_SyncManager.OnRecallDone(eBufferType.Checkpoint);
         FrameLoop.Run(0.5f);

@@ -76,8 +76,10 @@ internal static class SessionMarkRuntime
                 return SessionMarkOutput.Rejection(entryPoint, plan.Rejection);
             if (plan.Reset)
             {
-                // A fresh nonce also tells the peers to drop what this client shared.
-                BeginSession();
+                // The checkpoint captures stay; the fresh nonce tells the peers to drop what this
+                // client shared.
+                ClearMarks();
+                Rotate();
                 return SessionMarkOutput.Result(entryPoint, 0);
             }
 
@@ -202,8 +204,9 @@ internal static class SessionMarkRuntime
         var snapshot = ItemMarkerManager.SnapshotMarkers();
         foreach (var item in batch.Items)
         {
-            // Refused before this client's own session began, and for a mark it already holds.
-            if (!Store.AddRemote(Dispatch.LocalNonce, in item))
+            // Refused while no session has begun (after an expedition ended), and for a mark
+            // already held.
+            if (!Store.AddRemote(Store.SessionToken, in item))
                 continue;
             remote.Items.Add(item);
             if (!SessionMarkScanner.SceneReady || !Show(item, snapshot))
@@ -278,13 +281,22 @@ internal static class SessionMarkRuntime
         _ => SessionMarkPhase.Outside,
     };
 
-    /// <summary>Drops every mark and starts a new mark session under a fresh nonce.</summary>
+    /// <summary>Drops every mark and capture and starts a new mark session under a fresh nonce.</summary>
     private static void BeginSession()
     {
         ClearMarks();
-        Store.BeginSession(Dispatch.Rotate());
+        Store.BeginSession(Rotate());
+    }
+
+    /// <summary>
+    /// Draws a new nonce: the peers see a new capability record and drop the marks this client gave
+    /// them, and datagrams stamped with the old nonce are refused.
+    /// </summary>
+    private static ulong Rotate()
+    {
         Dispatch.DropPending();
         RemoteMarks.Clear();
+        return Dispatch.Rotate();
     }
 
     private static void ClearMarks()
