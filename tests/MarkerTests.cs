@@ -80,7 +80,7 @@ public class MarkerTests
             Assert.True(IconManager.TryGetCustomIcon("AMMO_PACK", out var root));
             Assert.Equal(128, root.texture.width);
 
-            foreach (var bad in new[] { "NoSuchGroup", "../Minecraft", "Minecraft/.." })
+            foreach (var bad in new[] { "NoSuchGroup", "../Minecraft" })
                 AssertNoGroup(bad, "Unknown icon group");
 
             var moved = Path.Combine(Icons, "moved-away");

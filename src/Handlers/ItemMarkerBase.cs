@@ -199,7 +199,6 @@ public class ItemMarkerBase : MonoBehaviour
         bool custom = IconManager.IsCustomIconSprite(sprite);
         bool measured = IconManager.TryGetBottomAnchor(sprite, out var anchor);
         var iconTransform = icon.transform;
-        iconTransform.localPosition = Vector3.zero;
         IconAnchorPolicy.TryGetAnchorWrite(in anchor, custom, measured, (int)icon.drawMode,
             iconTransform.localScale.y, iconTransform.lossyScale.y, out var anchorKind, out var localY, out var worldY);
         iconTransform.localPosition = new Vector3(0f, localY, 0f);
