@@ -43,6 +43,18 @@ public class HotReloadTests
             FrameLoop.Run(1.2f);
             Assert.Equal(0.9f, marker.m_alphaNormal, 3);
             Assert.Contains(ConfigReloadReport.Success(1f, 1.5f), Host.LinesSince(from));
+
+            // A save that lands after the reload read the file, before its apply, is reloaded too.
+            EventHandler saveAgain = null;
+            saveAgain = (_, _) =>
+            {
+                Host.Plugin.Config.ConfigReloaded -= saveAgain;
+                SaveCfg(("IconScaleMultiplier", "1.25"));
+            };
+            Host.Plugin.Config.ConfigReloaded += saveAgain;
+            SaveCfg(("OpacityMultiplier", "0.5"));
+            FrameLoop.Run(1.2f);
+            Assert.Equal(0.5f, marker.m_iconHolder.localScale.x, 3);
         }
         finally
         {

@@ -78,6 +78,9 @@ public class SessionMarkTests
         Assert.True(Marked(hsu));
         Assert.False(Marked(farAmmo));
         Assert.Equal(new[] { "NB: no zone of this level carries that number" }, Type(terminal, "NB ZONE_7"));
+        // A zone alone matches by the default words.
+        Assert.True(SessionMarkCommand.TryParse("NB ZONE_2", SessionMarkEntryPoint.Typed, out var plan));
+        Assert.True(SessionMarkFilters.Matches(in plan, SessionMarkCategory.KeyItem, "KEY_BLUE_2", null, null));
     }
 
     [Fact]

@@ -19,6 +19,9 @@ namespace Solrelix.ItemMarker.Framework
         /// Volatile, so IsApplyPending and Poll always read the latest write.
         /// </summary>
         private volatile bool _applyPending;
+        // The stamp the queued values were read from; CompleteApply accepts this one, so a save
+        // that lands before the apply stays unaccepted and is reloaded by a later poll.
+        private ConfigFileStamp _pendingStamp;
         private readonly ConfigHotReloadGate _gate = new ConfigHotReloadGate();
 
         public ConfigHotReloadCoordinator(
@@ -67,7 +70,8 @@ namespace Solrelix.ItemMarker.Framework
             }
 
             // A missing or unreadable file never triggers a reload.
-            if (!_gate.ShouldReload(ReadStamp()))
+            var stamp = ReadStamp();
+            if (!_gate.ShouldReload(stamp))
             {
                 return false;
             }
@@ -86,7 +90,7 @@ namespace Solrelix.ItemMarker.Framework
 
             // The stamp is accepted only later in CompleteApply, so a reload whose apply is
             // rejected is retried by later polls.
-            QueueAndArm();
+            QueueAndArm(stamp);
             return true;
         }
 
@@ -96,12 +100,12 @@ namespace Solrelix.ItemMarker.Framework
         /// </summary>
         public void OnConfigFileReloaded()
         {
-            QueueAndArm();
+            QueueAndArm(ReadStamp());
         }
 
         /// <summary>
         /// Completes the pending apply. Returns true only when an apply was
-        /// pending and succeeded; a success accepts the current stamp and reports
+        /// pending and succeeded; a success accepts the stamp the reload read and reports
         /// the applied opacity/scale. A rejected apply clears the pending state
         /// without accepting the stamp.
         /// </summary>
@@ -113,7 +117,7 @@ namespace Solrelix.ItemMarker.Framework
             _applyPending = false;
             if (!applied) return false;
 
-            _gate.OnReloadSucceeded(ReadStamp());
+            _gate.OnReloadSucceeded(_pendingStamp);
             if (_reportReloaded != null)
             {
                 _reportReloaded(opacityMultiplier, iconScaleMultiplier);
@@ -133,8 +137,9 @@ namespace Solrelix.ItemMarker.Framework
             return true;
         }
 
-        private void QueueAndArm()
+        private void QueueAndArm(ConfigFileStamp stamp)
         {
+            _pendingStamp = stamp;
             // Values are queued before arming, so the pending flag is never set without queued
             // values.
             if (_queueValues != null) _queueValues();

@@ -111,7 +111,7 @@ namespace Solrelix.ItemMarker.Framework
                 int length = BinaryPrimitives.ReadInt32BigEndian(
                     png.AsSpan(position, 4));
                 // Rejects a negative length and a chunk whose data and CRC would run past the end.
-                if (length < 0 || position + 12 + length > png.Length)
+                if (length < 0 || (long)position + 12 + length > png.Length)
                 {
                     return IconAlphaContentStatus.Damaged;
                 }

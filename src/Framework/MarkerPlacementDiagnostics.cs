@@ -90,7 +90,7 @@ namespace Solrelix.ItemMarker.Framework
         {
             // The budget is reset before the flag is set, so a freshly enabled log starts with its
             // full budget and not a leftover count.
-            s_budget.Reset();
+            lock (s_budget) s_budget.Reset();
             s_enabled = enabled;
         }
 
@@ -104,14 +104,18 @@ namespace Solrelix.ItemMarker.Framework
             {
                 // The budget is consulted only while logging is enabled. It decides from the
                 // marker id, icon world position and holder scale whether this sample gets a line.
-                if (!s_budget.ShouldLog(
-                    true,
-                    sample.MarkerId,
-                    sample.IconWorld.x,
-                    sample.IconWorld.y,
-                    sample.IconWorld.z,
-                    sample.HolderLocalScale))
-                    return;
+                // The budget is locked, as Configure may reset it from another thread.
+                lock (s_budget)
+                {
+                    if (!s_budget.ShouldLog(
+                        true,
+                        sample.MarkerId,
+                        sample.IconWorld.x,
+                        sample.IconWorld.y,
+                        sample.IconWorld.z,
+                        sample.HolderLocalScale))
+                        return;
+                }
                 Logs.LogInfo(Format(in sample));
             }
             catch (Exception)

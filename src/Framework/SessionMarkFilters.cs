@@ -109,7 +109,10 @@ public static class SessionMarkFilters
                AnyWordMatches(in plan, archetype);
     }
 
-    public static string[] EffectiveWords(in SessionMarkPlan plan) => plan.ItemFilters;
+    /// <summary>
+    /// An unfiltered plan (only an explicit zone) matches by the default words.
+    /// </summary>
+    public static string[] EffectiveWords(in SessionMarkPlan plan) => plan.Unfiltered ? DefaultWords : plan.ItemFilters;
 
     public static bool AnyWordMatches(in SessionMarkPlan plan, string? value)
     {

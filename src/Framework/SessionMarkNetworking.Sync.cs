@@ -42,7 +42,7 @@ namespace Solrelix.ItemMarker.Framework
         /// <summary>Returns the lobby that held a value, or 0 when none did.</summary>
         public ulong Invalidate()
         {
-            var previous = _lobby;
+            var previous = HasValue ? _lobby : 0;
             _lobby = 0;
             _self = 0;
             _nonce = 0;
