@@ -23,7 +23,7 @@ namespace Solrelix.ItemMarker.Framework
 
         public static bool IdentifiedForSharing(SessionMarkNodeSource source, bool nodeZoneKnown, SessionMarkIdentityKind identity)
         {
-            return SessionMarkParity.IdentifiedForSharing(ProvesPlacement(source, nodeZoneKnown), identity);
+            return SessionMarkSelection.IdentifiedForSharing(ProvesPlacement(source, nodeZoneKnown), identity);
         }
 
         public static bool CanTravelWithNode(bool nodeKnown, int nodeId)

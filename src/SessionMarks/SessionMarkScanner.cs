@@ -284,16 +284,16 @@ internal static partial class SessionMarkScanner
         // Zones are compared by ID, not by display number.
         bool sameZone = hasZone && markerZone.ID == targetZoneId;
         // The floor location is consulted only when no zone is known.
-        bool provenZone = SessionMarkParity.ProvenZone(hasZone, sameZone, !hasZone && FloorLocationProvesZone(terminalItem, targetZoneNumber));
+        bool provenZone = SessionMarkSelection.ProvenZone(hasZone, sameZone, !hasZone && FloorLocationProvesZone(terminalItem, targetZoneNumber));
 
         int candidateDimension = node != null ? DimensionIndex(node) : -1;
         // A crossing needs a different zone and two known dimensions, so an unknown (-1) dimension
         // on either side never counts as crossing.
         bool crossesDimension = hasZone && !sameZone && targetDimension >= 0 && candidateDimension >= 0 && candidateDimension != targetDimension;
 
-        var candidate = new SessionMarkParity.SessionMarkCandidate(kind, facts.Key, facts.PublicName, facts.Archetype, null, crossZone, provenZone, crossesDimension);
+        var candidate = new SessionMarkSelection.SessionMarkCandidate(kind, facts.Key, facts.PublicName, facts.Archetype, null, crossZone, provenZone, crossesDimension);
         var sameNamed = plan;
-        if (!SessionMarkParity.IsDisplayed(in sameNamed, candidate))
+        if (!SessionMarkSelection.IsDisplayed(in sameNamed, candidate))
             return;
 
         ulong keyHash;
@@ -309,7 +309,7 @@ internal static partial class SessionMarkScanner
     private static void CollectFacility(in SessionMarkPlan plan, int targetZoneNumber, int targetZoneId, int targetDimension, bool crossZone, ItemMarkerBase marker, System.Collections.Generic.List<SessionMarkTarget> results)
     {
         SessionMarkTargetKind kind;
-        if (!SessionMarkParity.TryFacilityKindFor(marker.GetType().Name, marker.SessionMarkFacilityKind, out kind))
+        if (!SessionMarkSelection.TryFacilityKindFor(marker.GetType().Name, marker.SessionMarkFacilityKind, out kind))
             return;
 
         var node = marker.CourseNode;
@@ -318,15 +318,15 @@ internal static partial class SessionMarkScanner
         var markerZone = node != null ? node.m_zone : null;
         bool hasZone = markerZone != null;
         bool sameZone = hasZone && markerZone.ID == targetZoneId;
-        bool provenZone = SessionMarkParity.ProvenZone(hasZone, sameZone, !hasZone && FloorLocationProvesZone(TerminalItemOf(marker), targetZoneNumber));
+        bool provenZone = SessionMarkSelection.ProvenZone(hasZone, sameZone, !hasZone && FloorLocationProvesZone(TerminalItemOf(marker), targetZoneNumber));
 
         int candidateDimension = node != null ? DimensionIndex(node) : -1;
         bool crossesDimension = hasZone && !sameZone && targetDimension >= 0 && candidateDimension >= 0 && candidateDimension != targetDimension;
 
         FacilityText(marker, out var key, out var title);
-        var candidate = new SessionMarkParity.SessionMarkCandidate(kind, key, title, null, marker.SessionMarkFacilityKind, crossZone, provenZone, crossesDimension);
+        var candidate = new SessionMarkSelection.SessionMarkCandidate(kind, key, title, null, marker.SessionMarkFacilityKind, crossZone, provenZone, crossesDimension);
         var sameNamed = plan;
-        if (!SessionMarkParity.IsDisplayed(in sameNamed, candidate))
+        if (!SessionMarkSelection.IsDisplayed(in sameNamed, candidate))
             return;
 
         ulong keyHash = SessionMarkKeys.HashFirst(key, title, null);
@@ -341,7 +341,7 @@ internal static partial class SessionMarkScanner
         }
         else
             TryFacilityIdentity(marker, out instance);
-        bool identified = SessionMarkParity.IdentifiedForSharing(hasZone, identityKind);
+        bool identified = SessionMarkSelection.IdentifiedForSharing(hasZone, identityKind);
 
         // Facilities pass no target zone and slot -1. With no node, the dimension reads as -1, the
         // data falls back to the target's dimension, and Identified ends up false.
@@ -481,7 +481,7 @@ internal static partial class SessionMarkScanner
         // number cannot be read.
         if (terminalItem == null || targetZoneNumber <= 0)
             return false;
-        try { return SessionMarkParity.FloorLocationNamesZone(terminalItem.FloorItemLocation, targetZoneNumber); }
+        try { return SessionMarkSelection.FloorLocationNamesZone(terminalItem.FloorItemLocation, targetZoneNumber); }
         catch (Exception) { return false; }
     }
 

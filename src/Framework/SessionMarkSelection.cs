@@ -3,7 +3,7 @@ using System;
 namespace Solrelix.ItemMarker.Framework
 {
     /// <summary>Pure selection rules; no Unity, Il2Cpp, marker or network reference.</summary>
-    public static class SessionMarkParity
+    public static class SessionMarkSelection
     {
         /// <summary>Resources, keys and consumables belong only to their origin zone.</summary>
         public static bool IsOriginZoneOnly(SessionMarkTargetKind kind)
