@@ -14,8 +14,8 @@ internal static class SessionMarkFacilityNode
             return null;
         try
         {
-            LG_Area a = comp.GetComponentInParent<LG_Area>();
-            return a != null ? a.m_courseNode : null;
+            LG_Area area = comp.GetComponentInParent<LG_Area>();
+            return area != null ? area.m_courseNode : null;
         }
         catch (Exception)
         {

@@ -100,7 +100,7 @@ namespace Solrelix.ItemMarker.Framework
             int bitDepth = 0;
             int colorType = -1;
             bool headerSeen = false;
-            bool paletteSeen = false;
+            bool transparencySeen = false;
             using var compressed = new MemoryStream();
 
             int position = 8;
@@ -152,7 +152,7 @@ namespace Solrelix.ItemMarker.Framework
                 else if (IsChunkType(png, position + 4, 't', 'R', 'N', 'S'))
                 {
                     // Records that a tRNS chunk exists; only the opaque colour types use it.
-                    paletteSeen = true;
+                    transparencySeen = true;
                 }
                 else if (IsChunkType(png, position + 4, 'I', 'E', 'N', 'D'))
                 {
@@ -201,7 +201,7 @@ namespace Solrelix.ItemMarker.Framework
                 case 2:
                     // Opaque kinds have no alpha plane; a tRNS chunk would make
                     // some pixels transparent, which is not supported here.
-                    if (paletteSeen)
+                    if (transparencySeen)
                     {
                         return IconAlphaContentStatus.Unsupported;
                     }

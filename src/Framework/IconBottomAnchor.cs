@@ -53,16 +53,16 @@ namespace Solrelix.ItemMarker.Framework
                 out float baseHeight))
                 return false;
 
-            float visibleTop = (float)bounds.MinY / canvasHeight;
+            float visibleTopFraction = (float)bounds.MinY / canvasHeight;
             // MaxY is an inclusive pixel row, hence the +1. On a 256-pixel canvas, MaxY 223 gives
             // 224 / 256 = 0.875.
-            float visibleBottom = (float)(bounds.MaxY + 1) / canvasHeight;
-            float pivotOffset = scaledHeight * (CentredPivot - visibleTop);
-            float baseCenterOffset = scaledHeight * (CentredPivot - visibleBottom);
+            float visibleBottomFraction = (float)(bounds.MaxY + 1) / canvasHeight;
+            float visibleTop = scaledHeight * (CentredPivot - visibleTopFraction);
+            float visibleBottom = scaledHeight * (CentredPivot - visibleBottomFraction);
             // Example: 256x256 canvas, MaxY 223, scale 1.25. Then scaledHeight is 5 and baseHeight
-            // is 4, so baseCenterOffset = 5 * (0.5 - 0.875) = -1.875 and baseSpriteCenterOffset =
+            // is 4, so visibleBottom = 5 * (0.5 - 0.875) = -1.875 and legacyVisibleBottom =
             // 4 * (0.5 - 0.875) = -1.5.
-            float baseSpriteCenterOffset = baseHeight * (CentredPivot - visibleBottom);
+            float legacyVisibleBottom = baseHeight * (CentredPivot - visibleBottomFraction);
 
             // MaxX is inclusive too. MinX 16 and MaxX 239 on a 256-pixel canvas give a centre of
             // 0.5, so there is no lateral offset.
@@ -71,11 +71,11 @@ namespace Solrelix.ItemMarker.Framework
             float lateralOffset =
                 scaledWidth * (horizontalCenter - CentredPivot);
 
-            // In the example above the delta is -1.875 - (-1.5) = -0.375, the extra drop of the
+            // In the example above the shift is -1.875 - (-1.5) = -0.375, the extra drop of the
             // visible bottom caused by scaling.
-            float localOffsetDelta = baseCenterOffset - baseSpriteCenterOffset;
-            if (!float.IsFinite(localOffsetDelta)
-                || !float.IsFinite(pivotOffset)
+            float downwardShift = visibleBottom - legacyVisibleBottom;
+            if (!float.IsFinite(downwardShift)
+                || !float.IsFinite(visibleTop)
                 || !float.IsFinite(lateralOffset))
                 return false;
 
@@ -84,10 +84,10 @@ namespace Solrelix.ItemMarker.Framework
                 scaledWidth,
                 scaledHeight,
                 baseHeight,
-                baseCenterOffset,
-                baseSpriteCenterOffset,
-                pivotOffset,
-                localOffsetDelta,
+                visibleBottom,
+                legacyVisibleBottom,
+                visibleTop,
+                downwardShift,
                 lateralOffset);
             return true;
         }

@@ -64,17 +64,17 @@ namespace Solrelix.ItemMarker.Framework
                     continue;
                 }
 
-                int differ = line.IndexOf('=');
+                int separator = line.IndexOf('=');
                 // A line with no '=', or with nothing before it, is not a key.
-                if (differ <= 0) continue;
-                if (!string.Equals(line.Substring(0, differ).Trim(), Key,
+                if (separator <= 0) continue;
+                if (!string.Equals(line.Substring(0, separator).Trim(), Key,
                     StringComparison.OrdinalIgnoreCase)) continue;
                 if (!string.Equals(currentSection, Section,
                     StringComparison.OrdinalIgnoreCase)) continue;
 
                 // Everything after the first '=' is the value, so "IconGroup =" reads as Present
                 // with an empty value.
-                value = line.Substring(differ + 1).Trim();
+                value = line.Substring(separator + 1).Trim();
                 return IconGroupConfigState.Present;
             }
             return IconGroupConfigState.MissingEntry;

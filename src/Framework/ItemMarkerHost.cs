@@ -21,18 +21,18 @@ namespace Solrelix.ItemMarker.Framework
             ItemMarkerProMax.Plugin.PollConfigReload(now);
             // This stays false if any step below throws. CompleteConfigHotReload still runs from
             // finally, and the exception then propagates.
-            bool retireReplaced = false;
+            bool applied = false;
             try
             {
                 Features.ItemMarker.ProcessPendingIconGroupReload();
                 Features.ItemMarker.ProcessPendingMarkerVisualMultipliers();
                 SessionMarkRuntime.Tick(now);
                 SessionMarkRuntime.ProcessPending(now);
-                retireReplaced = true;
+                applied = true;
             }
             finally
             {
-                ItemMarkerProMax.Plugin.CompleteConfigHotReload(retireReplaced);
+                ItemMarkerProMax.Plugin.CompleteConfigHotReload(applied);
             }
         }
     }

@@ -247,20 +247,20 @@ namespace Solrelix.ItemMarker.Framework
                 // A peer counts as addressed once attempted, even if every send fails.
                 addressed++;
 
-                var pacedThisMarker = 0;
+                var acceptedChunks = 0;
                 for (var c = 0; c < chunks.Count; c++)
                 {
                     var datagram = SessionMarkWire.WithRecipientNonce(chunks[c], recipientNonce);
                     if (link.Send(peer.Id, datagram))
                     {
                         sent++;
-                        pacedThisMarker++;
+                        acceptedChunks++;
                     }
                 }
 
                 // One accepted chunk is enough to note the peer as accepted. Only a peer that took
                 // no chunk at all is noted as refused.
-                if (pacedThisMarker == 0)
+                if (acceptedChunks == 0)
                     _retry.NoteRefused(peer.Id, recipientNonce);
                 else
                     _retry.NoteAccepted(peer.Id);
@@ -284,14 +284,14 @@ namespace Solrelix.ItemMarker.Framework
             for (var read = 0; read < maxReads; read++)
             {
                 // The drain stops early when no datagram is waiting.
-                if (!link.TryReceive(out var wireStrong, out var datagram)) break;
+                if (!link.TryReceive(out var linkSender, out var datagram)) break;
                 if (datagram == null || datagram.Length == 0) continue;
                 if (!SessionMarkWire.LooksLikeOurs(datagram, datagram.Length)) continue;
                 if (!SessionMarkWire.TryDecode(datagram, datagram.Length, out var packet)) continue;
                 // The sender named in the packet must equal the sender the link reports, and an
                 // unknown (zero) sender is refused.
-                if (wireStrong == 0 || packet.Sender != wireStrong) continue;
-                if (!InRoster(roster, wireStrong)) continue;
+                if (linkSender == 0 || packet.Sender != linkSender) continue;
+                if (!InRoster(roster, linkSender)) continue;
                 // The gate runs before Assemble, so refused datagrams never take a pending slot.
                 if (!_gate.Allows(packet.Sender, packet.RecipientNonce, packet.Sequence, LocalId)) continue;
 

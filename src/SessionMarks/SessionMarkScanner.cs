@@ -380,9 +380,9 @@ internal static partial class SessionMarkScanner
             return null;
         // A terminal item set on the marker wins. Otherwise inactive children are searched as
         // well.
-        var pickup = marker.SessionMarkTerminalItem;
-        if (pickup != null)
-            return pickup;
+        var terminalItem = marker.SessionMarkTerminalItem;
+        if (terminalItem != null)
+            return terminalItem;
         try { return marker.GetComponentInChildren<LevelGeneration.LG_GenericTerminalItem>(true); }
         catch (Exception) { return null; }
     }
@@ -546,7 +546,7 @@ internal static partial class SessionMarkScanner
         // residency ordinal, and the warning is written once.
         if (hasContainer && !validSlot && exactNetworkKey == 0UL)
         {
-            UnresolvedSlotOrdinal();
+            WarnUnresolvedSlotOrdinal();
             localOrdinal = LocalOrdinal(container, item);
         }
         return SessionMarkInstanceIdentity.Decide(hasContainer, slotOrdinal, containerIdentity, exactNetworkKey, positionIdentity, localOrdinal, out slot, out instance);
@@ -810,7 +810,7 @@ internal static partial class SessionMarkScanner
         return false;
     }
 
-    private static void UnresolvedSlotOrdinal()
+    private static void WarnUnresolvedSlotOrdinal()
     {
         // ForgetPerLevelState resets this flag, so the warning can appear again after a level is
         // re-entered.
