@@ -361,7 +361,7 @@ public static class SessionMarkWire
     }
 
     /// <summary>For the log line.</summary>
-    public static string Describe(in SessionMarkPacket packet)
+    public static string Describe(SessionMarkPacket packet)
     {
         // ChunkIndex is shown 1-based.
         return packet == null

@@ -102,11 +102,8 @@ namespace Solrelix.ItemMarker.Managers
         private static void LoadGroup(string directoryPath, string groupName)
         {
             var index = IconSourceIndex.ForDirectory(directoryPath);
-            var files = new string[index.Count];
-            for (int i = 0; i < index.Count; i++)
-                files[i] = index.Files[i];
             int loaded = 0;
-            foreach (var file in files)
+            foreach (var file in index.Files)
             {
                 if (index.TryResolve(file, out var path)
                     && TryCreateSprite(path, groupName, out var sprite))
@@ -124,7 +121,7 @@ namespace Solrelix.ItemMarker.Managers
                     }
                 }
             }
-            Logs.LogInfo($"Icon group '{groupName}': loaded {loaded}/{files.Length} icons from {directoryPath}");
+            Logs.LogInfo($"Icon group '{groupName}': loaded {loaded}/{index.Count} icons from {directoryPath}");
         }
 
         private static bool TryCreateSprite(string path, string groupLabel, out Sprite sprite)
@@ -169,7 +166,6 @@ namespace Solrelix.ItemMarker.Managers
                 {
                     Logs.LogWarning($"Icon group '{groupLabel}' contains an icon with an unusable canvas size ({texture.width}x{texture.height}): {fileFullName}");
                     DestroyTexture(texture);
-                    texture = null;
                     return false;
                 }
 

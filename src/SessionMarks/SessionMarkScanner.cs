@@ -292,8 +292,7 @@ internal static partial class SessionMarkScanner
         bool crossesDimension = hasZone && !sameZone && targetDimension >= 0 && candidateDimension >= 0 && candidateDimension != targetDimension;
 
         var candidate = new SessionMarkSelection.SessionMarkCandidate(kind, facts.Key, facts.PublicName, facts.Archetype, null, crossZone, provenZone, crossesDimension);
-        var sameNamed = plan;
-        if (!SessionMarkSelection.IsDisplayed(in sameNamed, candidate))
+        if (!SessionMarkSelection.IsDisplayed(in plan, candidate))
             return;
 
         ulong keyHash;
@@ -325,8 +324,7 @@ internal static partial class SessionMarkScanner
 
         FacilityText(marker, out var key, out var title);
         var candidate = new SessionMarkSelection.SessionMarkCandidate(kind, key, title, null, marker.SessionMarkFacilityKind, crossZone, provenZone, crossesDimension);
-        var sameNamed = plan;
-        if (!SessionMarkSelection.IsDisplayed(in sameNamed, candidate))
+        if (!SessionMarkSelection.IsDisplayed(in plan, candidate))
             return;
 
         ulong keyHash = SessionMarkKeys.HashFirst(key, title, null);

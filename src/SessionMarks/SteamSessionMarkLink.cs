@@ -404,8 +404,7 @@ namespace Solrelix.ItemMarker.SessionMarks
 
             try
             {
-                var managed = (Il2CppStructArray<byte>)payload;
-                if (!SteamNetworking.SendP2PPacket(new CSteamID(peerId), managed, (uint)payload.Length, EP2PSend.k_EP2PSendReliable, Channel))
+                if (!SteamNetworking.SendP2PPacket(new CSteamID(peerId), payload, (uint)payload.Length, EP2PSend.k_EP2PSendReliable, Channel))
                     return false;
 
                 // Counts only sends that Steam accepted.

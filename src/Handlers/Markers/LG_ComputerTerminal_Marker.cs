@@ -33,13 +33,11 @@ public class LG_ComputerTerminal_Marker(nint ptr) : ItemMarkerBase(ptr)
         m_markerShowPin = true;
         // The true flag includes inactive children. Colliders that already have a ping target keep
         // it; the rest get one with this marker's style.
-        Collider[] componentsInChildren = comp.GetComponentsInChildren<Collider>(true);
-        foreach (Collider collider in componentsInChildren)
+        foreach (Collider collider in comp.GetComponentsInChildren<Collider>(true))
         {
             if (collider.GetComponent<PlayerPingTarget>() == null)
             {
-                PlayerPingTarget playerPingTarget = collider.gameObject.AddComponent<PlayerPingTarget>();
-                playerPingTarget.m_pingTargetStyle = eNavMarkerStyle.EnemyWarningAlways;
+                collider.gameObject.AddComponent<PlayerPingTarget>().m_pingTargetStyle = eNavMarkerStyle.EnemyWarningAlways;
             }
         }
         base.SetupNavMarker(comp);

@@ -49,7 +49,7 @@ public class LG_SecurityDoor_Marker(nint ptr) : ItemMarkerBase(ptr)
         if (m_doorSync != null)
         {
             // Keeping the wrapped delegate in a field lets OnDestroy remove this same instance.
-            m_doorStateHandler = (Il2CppSystem.Action<pDoorState, bool>)new System.Action<pDoorState, bool>(OnDoorStateChange);
+            m_doorStateHandler = new System.Action<pDoorState, bool>(OnDoorStateChange);
             m_doorSync.OnDoorStateChange += m_doorStateHandler;
         }
     }
