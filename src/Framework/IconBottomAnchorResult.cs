@@ -60,6 +60,6 @@ namespace Solrelix.ItemMarker.Framework
         /// <summary>
         /// Shifts of either sign within 0.0001 count as none, which absorbs float rounding noise.
         /// </summary>
-        public bool NeedsOffset => MathF.Abs(DownwardShift) > 0.0001f;
+        public bool NeedsOffset => MathF.Abs(DownwardShift) > IconBottomAnchor.OffsetEpsilon;
     }
 }

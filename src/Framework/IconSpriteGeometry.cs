@@ -15,7 +15,7 @@ namespace Solrelix.ItemMarker.Framework
 
         public static bool TryGetPixelsPerUnit(int width, int height, out float pixelsPerUnit)
         {
-            return TryGetPixelsPerUnit(width, height, 1f, out pixelsPerUnit);
+            return TryGetPixelsPerUnit(width, height, IconContentNormalization.CanvasOnlyContentScale, out pixelsPerUnit);
         }
 
         /// <summary>

@@ -30,11 +30,11 @@ public sealed class SessionMarkFrameGate
     private float _backoffArmedAt;
     private float _nextIdlePoll;
 
-    public SessionMarkFrameGate() : this(new SessionMarkTransportBudget(0.5f), MaintenanceIntervalSeconds) { }
+    public SessionMarkFrameGate() : this(new SessionMarkTransportBudget(SessionMarkTransportBudget.ScopeProbeIntervalSeconds), MaintenanceIntervalSeconds) { }
 
     public SessionMarkFrameGate(SessionMarkTransportBudget probe, float maintenanceIntervalSeconds)
     {
-        _probe = probe ?? new SessionMarkTransportBudget(0.5f);
+        _probe = probe ?? new SessionMarkTransportBudget(SessionMarkTransportBudget.ScopeProbeIntervalSeconds);
         // A non-positive or NaN interval falls back to 0.5 seconds.
         _maintenanceInterval = maintenanceIntervalSeconds > 0f ? maintenanceIntervalSeconds : MaintenanceIntervalSeconds;
     }

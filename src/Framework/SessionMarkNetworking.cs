@@ -339,7 +339,7 @@ namespace Solrelix.ItemMarker.Framework
                 return single;
             }
             // More than 64 chunks, or an index beyond the count, is refused.
-            if (packet.ChunkCount > 64 || packet.ChunkIndex >= packet.ChunkCount)
+            if (packet.ChunkCount > SessionMarkWire.MaxChunksPerShare || packet.ChunkIndex >= packet.ChunkCount)
                 return null;
 
             var key = (packet.Sender, packet.RecipientNonce, packet.Sequence);

@@ -264,7 +264,7 @@ public static class SessionMarkWire
         var chunkIndex = BinaryPrimitives.ReadUInt16LittleEndian(span.Slice(28));
         var chunkCount = BinaryPrimitives.ReadUInt16LittleEndian(span.Slice(30));
         // The entry count sits at offset 32, where EncodeChunk writes it.
-        var count = BinaryPrimitives.ReadUInt16LittleEndian(span.Slice(EntryLength));
+        var count = BinaryPrimitives.ReadUInt16LittleEndian(span.Slice(32));
 
         // Reject zero identities and malformed chunk counts.
         if (sender == 0 || recipientNonce == 0 || sequence == 0)

@@ -41,7 +41,7 @@ namespace ItemMarkerProMax
                 : Config.Bind(
                     "Icons",
                     "IconGroup",
-                    "Helldivers2V2",
+                    IconGroupSelection.DefaultGroup,
                     "选择当前使用的图标资源目录组，填写 BepInEx/plugins/ItemMarkerProMax/Assets/icons 下的文件夹名" +
                     "（内置 Helldivers2V2（默认，绝地潜兵 2 II · 战备图标）、" +
                     "Helldivers2（绝地潜兵 2 I · 物品剪影）、Minecraft），不区分大小写。" +
@@ -52,9 +52,7 @@ namespace ItemMarkerProMax
                     "写一条警告，所有标记继续显示游戏原生的默认图标；把配置改成已安装的组名后数秒内生效，插件只监视 cfg、不监视图标目录，" +
                     "所以单纯把缺的目录补进去需要重启游戏才生效。" +
                     "保存 cfg 后数秒内生效（插件每 0.5 s 轮询一次配置文件），无需重启游戏。");
-            // The fallback "Helldivers2V2" must match the Bind default above and the one in
-            // QueueReloadedConfig.
-            ItemMarker.ConfigureIconGroup(IconGroupConfigSource.ValueFor(configDecision, requestedIconGroup, "Helldivers2V2"));
+            ItemMarker.ConfigureIconGroup(IconGroupConfigSource.ValueFor(configDecision, requestedIconGroup, IconGroupSelection.DefaultGroup));
             var opacityMultiplierSetting = Config.Bind(
                 "Markers",
                 "OpacityMultiplier",
@@ -220,7 +218,7 @@ namespace ItemMarkerProMax
                 ItemMarker.RequestIconGroupReload(IconGroupConfigSource.ValueFor(
                     IconGroupConfigSource.Decide(true, configState),
                     requestedIconGroup,
-                    "Helldivers2V2"));
+                    IconGroupSelection.DefaultGroup));
             }
             // The multipliers are queued on every reload, even when the icon group is unchanged.
             ItemMarker.RequestMarkerVisualMultipliers(plan.OpacityMultiplier, plan.IconScaleMultiplier);
@@ -248,7 +246,7 @@ namespace ItemMarkerProMax
             var configPath = ConfigFilePath();
             Logs.LogInfo(
                 "[DIAG] config hot reload armed: polling '" + configPath + "' every "
-                + 0.5f.ToString("0.0") + "s; a saved value is picked up within a poll or two.");
+                + ConfigHotReloadGate.PollIntervalSeconds.ToString("0.0") + "s; a saved value is picked up within a poll or two.");
         }
 
         /// <summary>

@@ -116,7 +116,7 @@ namespace Solrelix.ItemMarker.Managers
                         // "a.png" and "A.png" both map to keys "a" and "a.png". Because loaded
                         // counts files, it can exceed the number of distinct icons.
                         _customItemIconSprites[key] = sprite;
-                        _customItemIconSprites[key + ".png"] = sprite;
+                        _customItemIconSprites[key + IconSourceIndex.Extension] = sprite;
                         loaded++;
                     }
                 }

@@ -763,7 +763,7 @@ internal static partial class SessionMarkScanner
                     continue;
                 // Kinds 0 to 6 are exactly the cases in AlignTransform. Changing one requires
                 // changing the other.
-                for (int kind = 0; kind < 7; kind++)
+                for (int kind = 0; kind < SessionMarkContainerSlot.AlignKinds; kind++)
                 {
                     var align = AlignTransform(slot, kind);
                     if (align == null)
