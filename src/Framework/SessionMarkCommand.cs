@@ -146,8 +146,8 @@ public static class SessionMarkCommand
         {
             // Reset must stand alone. "-R -A" or "-R ZONE_2" is refused, while -P alone does not
             // count.
-            var otherwise = hasExplicitZone || all || resources || consumables || words.Count > 0;
-            if (otherwise)
+            var hasOtherArguments = hasExplicitZone || all || resources || consumables || words.Count > 0;
+            if (hasOtherArguments)
             {
                 plan = Refused(entryPoint, SessionMarkRejection.ResetWithArguments);
                 return false;

@@ -56,18 +56,18 @@ namespace ItemMarkerProMax
             var opacityMultiplierSetting = Config.Bind(
                 "Markers",
                 "OpacityMultiplier",
-                0.8f,
+                MarkerVisualPolicy.DefaultOpacityMultiplier,
                 new ConfigDescription(
                     "本模组标记的透明度倍率：乘在每个标记自身的正常/瞄准透明度上" +
                     "（例如基准 0.9 x 0.80 = 0.72，瞄准基准 0.4 x 0.80 = 0.32），" +
                     "不改变颜色与瞄准时的相对淡化。取值 0 ~ 1；1.0 精确恢复旧版 alpha，数值越小越透明。" +
                     "保存 cfg 后数秒内生效（插件每 0.5 s 轮询一次配置文件），" +
                     "已存在和新生成的标记都会使用新倍率，无需重启游戏。",
-                    new AcceptableValueRange<float>(0f, 1f)));
+                    new AcceptableValueRange<float>(MarkerVisualPolicy.MinimumOpacityMultiplier, MarkerVisualPolicy.MaximumOpacityMultiplier)));
             var iconScaleMultiplierSetting = Config.Bind(
                 "Markers",
                 "IconScaleMultiplier",
-                0.85f,
+                MarkerVisualPolicy.DefaultIconScaleMultiplier,
                 new ConfigDescription(
                     "本模组标记的图标大小倍率：8 类标记共用同一基准数值 "
                     + "0.4（旧 Minecraft 图标尺寸），再乘该倍率。默认 "
@@ -114,8 +114,8 @@ namespace ItemMarkerProMax
                     + "已实现的是共用同一缩放输入与自定义图画布等大。实际观感需进关卡确认（跨样式等大仍未实测）。"
                     + "保存 cfg 后数秒内生效：插件每 0.5 s 轮询一次配置文件，已存在和新生成的标记都会使用新倍率，无需重启游戏。",
                     new AcceptableValueRange<float>(
-                        0.25f,
-                        2f)));
+                        MarkerVisualPolicy.MinimumIconScaleMultiplier,
+                        MarkerVisualPolicy.MaximumIconScaleMultiplier)));
             // Applied before MarkerFeature.Init so that the first markers already use the saved
             // multipliers.
             MarkerVisualPolicy.Configure(opacityMultiplierSetting.Value, iconScaleMultiplierSetting.Value);
