@@ -150,10 +150,9 @@ namespace Solrelix.ItemMarker.Framework
         {
             try
             {
-                var read = _readStamp;
                 // A missing reader or one that throws yields the default stamp, which has Exists
                 // false.
-                return read != null ? read() : default;
+                return _readStamp != null ? _readStamp() : default;
             }
             catch (Exception)
             {

@@ -134,7 +134,7 @@ namespace Solrelix.ItemMarker.Framework
                         // The folder was listed a moment earlier but may be gone now. That case
                         // keeps SelectionValid true and reports DirectoryMissing.
                         bool available = Directory.Exists(candidate);
-                        string reason = available
+                        string diagnostic = available
                             ? null
                             : $"Icon group directory '{candidate}' is missing; no icon group is loaded " +
                               "and every marker keeps the game marker icon.";
@@ -144,7 +144,7 @@ namespace Solrelix.ItemMarker.Framework
                             selectionValid: true,
                             available: available,
                             usedFallback: false,
-                            diagnostic: reason,
+                            diagnostic: diagnostic,
                             fallbackReason: available ? IconGroupFallbackReason.None : IconGroupFallbackReason.DirectoryMissing,
                             requestedGroup: configuredGroup,
                             isRootGroup: false);

@@ -892,7 +892,7 @@ internal static partial class SessionMarkScanner
     /// <summary>
     /// The scene cache's CURRENT state, for the level re-enter build decision.
     /// </summary>
-    internal static SessionMarkSceneIndex SceneIndexSnapshot => SceneIndex;
+    internal static SessionMarkSceneIndex CurrentSceneIndex => SceneIndex;
 
     /// <summary>
     /// Drops the local residency ordinals and the failed-host set and invalidates the scene
